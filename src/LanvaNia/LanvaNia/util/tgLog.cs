@@ -12,6 +12,14 @@ namespace LanvaNia.tgtext.util
         /// </summary>
         static public void logWrite(String log)
         {
+            try
+            {
+                String logFile = System.IO.Path.GetTempPath() + "TGLog" + DateTime.Now.ToString("yyyyMMdd") + ".log";
+                System.IO.File.AppendAllText(logFile, DateTime.Now.ToString("HH:mm:ss ") + log + Environment.NewLine);
+            }
+            catch (Exception)
+            {
+            }
         }
     }
 }

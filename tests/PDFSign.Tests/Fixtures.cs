@@ -1,0 +1,128 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Text;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+
+namespace PDFSign.Tests
+{
+    /// <summary>Files the tests work on, made fresh in a folder of their own.</summary>
+    public static class Fixtures
+    {
+        public static readonly string Dir = Path.Combine(Path.GetTempPath(), "PDFSignTests" + Process.GetCurrentProcess().Id);
+
+        static Fixtures()
+        {
+            Directory.CreateDirectory(Dir);
+        }
+
+        public static string PathOf(string name)
+        {
+            return Path.Combine(Dir, name);
+        }
+
+        public static string Run(string file, string args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(file, args);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            using (Process p = Process.Start(info))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                if (p.ExitCode != 0) throw new Exception(file + " " + args + " exited " + p.ExitCode);
+                return output;
+            }
+        }
+
+        /// <summary>A picture: a red ellipse with a blue square, on transparency (PNG) or white (other formats).</summary>
+        public static string Picture(string name, ImageFormat format, int width, int height)
+        {
+            string path = PathOf(name);
+            using (Bitmap b = new Bitmap(width, height, PixelFormat.Format32bppArgb))
+            {
+                using (Graphics g = Graphics.FromImage(b))
+                {
+                    g.Clear(format.Guid == ImageFormat.Png.Guid ? Color.Transparent : Color.White);
+                    g.FillEllipse(Brushes.Red, 0, 0, width, height);
+                    g.FillRectangle(Brushes.Blue, width / 2 - 5, height / 2 - 5, 10, 10);
+                }
+                b.Save(path, format);
+            }
+            return path;
+        }
+
+        /// <summary>A PDF of the text, made by LibreOffice (each line of text on a page of its own where pageBreak).</summary>
+        public static string LibreOfficePdf(string name, string text)
+        {
+            string txt = PathOf(name + ".txt");
+            File.WriteAllText(txt, text, Encoding.UTF8);
+            Run("soffice", "-env:UserInstallation=file://" + Dir + "/lo --headless --convert-to pdf --outdir " + Dir + " " + txt);
+            return PathOf(name + ".pdf");
+        }
+
+        public static string PdfText(string pdf)
+        {
+            return Run("pdftotext", "-enc UTF-8 " + pdf + " -");
+        }
+
+        /// <summary>The colour at a point (in points from the top-left) of a page rendered at 72 dpi.</summary>
+        public static Color PixelAt(string pdf, int page, int x, int y)
+        {
+            string prefix = PathOf("render" + Guid.NewGuid().ToString("N"));
+            Run("pdftoppm", "-r 72 -png -singlefile -f " + page + " -l " + page + " " + pdf + " " + prefix);
+            using (Bitmap b = new Bitmap(prefix + ".png"))
+            {
+                return b.GetPixel(x, y);
+            }
+        }
+
+        public static bool IsRed(Color c)
+        {
+            return c.R > 200 && c.G < 80 && c.B < 80;
+        }
+
+        private static AsymmetricCipherKeyPair m_keys;
+        private static X509Certificate m_cert;
+
+        /// <summary>A self-signed RSA certificate with its key in a PFX that Mono reads (3DES/RC2).</summary>
+        public static string Pfx(out X509Certificate cert)
+        {
+            string path = PathOf("signer.pfx");
+            if (m_cert == null)
+            {
+                RsaKeyPairGenerator gen = new RsaKeyPairGenerator();
+                gen.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
+                m_keys = gen.GenerateKeyPair();
+                X509V3CertificateGenerator cg = new X509V3CertificateGenerator();
+                X509Name name = new X509Name("CN=Test Seal Signer,O=Security");
+                cg.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
+                cg.SetIssuerDN(name);
+                cg.SetSubjectDN(name);
+                cg.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+                cg.SetNotAfter(DateTime.UtcNow.AddYears(1));
+                cg.SetPublicKey(m_keys.Public);
+                m_cert = cg.Generate(new Asn1SignatureFactory("SHA256WithRSA", m_keys.Private));
+                Pkcs12Store store = new Pkcs12StoreBuilder().Build();
+                store.SetKeyEntry("signer", new AsymmetricKeyEntry(m_keys.Private), new[] { new X509CertificateEntry(m_cert) });
+                using (FileStream fs = File.Create(path))
+                {
+                    store.Save(fs, "secret".ToCharArray(), new SecureRandom());
+                }
+            }
+            cert = m_cert;
+            return path;
+        }
+    }
+}
