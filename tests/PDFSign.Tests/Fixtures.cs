@@ -80,17 +80,73 @@ namespace PDFSign.Tests
         /// <summary>The colour at a point (in points from the top-left) of a page rendered at 72 dpi.</summary>
         public static Color PixelAt(string pdf, int page, int x, int y)
         {
-            string prefix = PathOf("render" + Guid.NewGuid().ToString("N"));
-            Run("pdftoppm", "-r 72 -png -singlefile -f " + page + " -l " + page + " " + pdf + " " + prefix);
-            using (Bitmap b = new Bitmap(prefix + ".png"))
+            using (Bitmap b = Render(pdf, page))
             {
                 return b.GetPixel(x, y);
             }
         }
 
+        /// <summary>The page rendered at 72 dpi.</summary>
+        public static Bitmap Render(string pdf, int page)
+        {
+            string prefix = PathOf("render" + Guid.NewGuid().ToString("N"));
+            Run("pdftoppm", "-r 72 -png -singlefile -f " + page + " -l " + page + " " + pdf + " " + prefix);
+            return new Bitmap(prefix + ".png");
+        }
+
         public static bool IsRed(Color c)
         {
             return c.R > 200 && c.G < 80 && c.B < 80;
+        }
+
+        /// <summary>The signing job's XML: a red disc seal (on white) of the given type, page and place.</summary>
+        public static string SealXml(string certB64, int signType, string posPage, float x, float y, string extra)
+        {
+            string disc = Picture("disc.png", ImageFormat.Bmp, 120, 120);
+            string seal = "<Seal><Header><ID>ES1</ID><version>4</version><Vid>TG</Vid></Header><SealInfo><esID>1</esID>"
+                + "<PropertyInfo><type>1</type><name>测试公章</name><cert>" + certB64 + "</cert></PropertyInfo>"
+                + "<PictrueInfo><type>png</type><data>" + Convert.ToBase64String(File.ReadAllBytes(disc)) + "</data><width>120</width><height>120</height></PictrueInfo></SealInfo>"
+                + "<SignInfo><cert>" + certB64 + "</cert><signatureAlgorithm>SHA1withRSA</signatureAlgorithm><signData>AA==</signData><signDate>2024-01-01 10:00:00</signDate></SignInfo></Seal>";
+            return "<Signature><sid>SID-" + signType + "</sid><certB64>" + certB64 + "</certB64><posPage>" + posPage + "</posPage><posX>" + x + "</posX><posY>" + y
+                + "</posY><signType>" + signType + "</signType><posType>1</posType><isBlock>0</isBlock><algType>1</algType><isCloud>0</isCloud>" + extra
+                + "<sealData>" + Convert.ToBase64String(Encoding.UTF8.GetBytes(seal)) + "</sealData></Signature>";
+        }
+
+        public static string CertB64()
+        {
+            X509Certificate cert;
+            Pfx(out cert);
+            return Convert.ToBase64String(cert.GetEncoded());
+        }
+
+        /// <summary>The signing job as a host runs it; returns AddSignData's code.</summary>
+        public static int Seal(LanvaNia.PDFSignInterface plugin, string xml, string output)
+        {
+            X509Certificate cert;
+            string pfx = Pfx(out cert);
+            Assert(plugin.SetSignatureInfo(xml) == 0 && plugin.CreateSignStamper() == 0, "stamper");
+            string p7 = PDFSignHost.Program.Sign(pfx, "secret", plugin.GetFileContentHash());
+            int ret = plugin.AddSignData(p7, "");
+            if (output != null) plugin.SetOutputToPdf(output);
+            return ret;
+        }
+
+        private static void Assert(bool ok, string what)
+        {
+            if (!ok) throw new Exception(what + " failed");
+        }
+
+        /// <summary>The PDF's text from the last /ByteRange and /Contents it holds.</summary>
+        public static long[] LastByteRange(byte[] pdf, out byte[] contents)
+        {
+            string text = Encoding.GetEncoding("ISO-8859-1").GetString(pdf);
+            int at = text.LastIndexOf("/ByteRange [");
+            string[] parts = text.Substring(at + 12, text.IndexOf(']', at) - at - 12).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            long[] range = Array.ConvertAll(parts, long.Parse);
+            string hex = text.Substring((int)range[1] + 1, (int)(range[2] - range[1] - 2)).Trim();
+            contents = new byte[hex.Length / 2];
+            for (int i = 0; i < contents.Length; i++) contents[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
+            return range;
         }
 
         private static AsymmetricCipherKeyPair m_keys;

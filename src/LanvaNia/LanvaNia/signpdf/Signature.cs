@@ -752,7 +752,7 @@ namespace LanvaNia.tgtext.sign
                     sha1.TransformBlock(buff2, 0, n, buff2, 0);
 
                 }
-            } while (n > 0);
+            } while (n == 4096);
             return sha1.Hash;
         }
 

@@ -218,7 +218,6 @@ namespace TGTextSharp.text.pdf
             m_range = merge ? new long[] { 0, mergeRange } : new long[] { 0, contents[0], contents[0] + contents[1], m_file.Length - contents[0] - contents[1] };
             StringBuilder range = new StringBuilder("[");
             for (int i = 0; i < m_range.Length; i++) range.Append(i > 0 ? " " : "").Append(m_range[i]);
-            range.Append(']');
             int rangeAt = PdfParser.IndexOf(m_file, "/ByteRange [", start) + 11;
             byte[] text = PdfEncodings.Latin1(range.ToString().PadRight(BYTERANGE_WIDTH - 1) + "]");
             Array.Copy(text, 0, m_file, rangeAt, text.Length);
