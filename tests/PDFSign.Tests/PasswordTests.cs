@@ -51,6 +51,16 @@ namespace PDFSign.Tests
             Assert.Equal(0, plugin.SetPdfPassword("owner1", enc));
             Assert.Equal(3, plugin.GetPageNum(enc));
             Assert.Equal("", plugin.GetAllSignature(enc));
+
+            // files encrypted elsewhere: AES-128 (revision 4) and RC4 40-bit (revision 2)
+            foreach (string args in new[] { "--encrypt u o 128 --use-aes=y --", "--allow-weak-crypto --encrypt u o 40 --" })
+            {
+                string other = Fixtures.PathOf("qpdf" + Guid.NewGuid().ToString("N") + ".pdf");
+                Fixtures.Run("qpdf", "--object-streams=generate " + args + " " + Pages() + " " + other);
+                Assert.Equal(1003, plugin.SetPdfPassword("u", other));
+                Assert.Equal(0, plugin.SetPdfPassword("o", other));
+                Assert.Equal(3, plugin.GetPageNum(other));
+            }
         }
 
         [Fact]
