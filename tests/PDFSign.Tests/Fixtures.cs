@@ -8,6 +8,7 @@ using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
@@ -149,6 +150,24 @@ namespace PDFSign.Tests
             return range;
         }
 
+        /// <summary>Puts the test signer into Mono's user store for the call, as the README says, and takes it out again.</summary>
+        public static void InStore(Action call)
+        {
+            X509Certificate cert;
+            string pfx = Pfx(out cert);
+            Run("certmgr", "-add -c -p secret My " + pfx);
+            try
+            {
+                call();
+            }
+            finally
+            {
+                // certmgr names a certificate by the hash of its signed part (SHA-256, as it is signed)
+                byte[] hash = System.Security.Cryptography.SHA256.Create().ComputeHash(cert.GetTbsCertificate());
+                Run("certmgr", "-del -c My " + BitConverter.ToString(hash).Replace("-", ""));
+            }
+        }
+
         private static AsymmetricCipherKeyPair m_keys;
         private static X509Certificate m_cert;
 
@@ -158,9 +177,17 @@ namespace PDFSign.Tests
             string path = PathOf("signer.pfx");
             if (m_cert == null)
             {
+                // Mono's store hands BoringSSL the key with each value padded to its full length, which it
+                // refuses where a value is shorter: the test key has none such
                 RsaKeyPairGenerator gen = new RsaKeyPairGenerator();
                 gen.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-                m_keys = gen.GenerateKeyPair();
+                RsaPrivateCrtKeyParameters k;
+                do
+                {
+                    m_keys = gen.GenerateKeyPair();
+                    k = (RsaPrivateCrtKeyParameters)m_keys.Private;
+                }
+                while (k.Exponent.BitLength <= 2040 || k.DP.BitLength <= 1016 || k.DQ.BitLength <= 1016 || k.QInv.BitLength <= 1016 || k.P.BitLength <= 1016 || k.Q.BitLength <= 1016);
                 X509V3CertificateGenerator cg = new X509V3CertificateGenerator();
                 X509Name name = new X509Name("CN=Test Seal Signer,O=Security");
                 cg.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
@@ -170,7 +197,7 @@ namespace PDFSign.Tests
                 cg.SetNotAfter(DateTime.UtcNow.AddYears(1));
                 cg.SetPublicKey(m_keys.Public);
                 m_cert = cg.Generate(new Asn1SignatureFactory("SHA256WithRSA", m_keys.Private));
-                Pkcs12Store store = new Pkcs12StoreBuilder().Build();
+                Pkcs12Store store = new Pkcs12StoreBuilder().SetUseDerEncoding(true).Build();
                 store.SetKeyEntry("signer", new AsymmetricKeyEntry(m_keys.Private), new[] { new X509CertificateEntry(m_cert) });
                 using (FileStream fs = File.Create(path))
                 {

@@ -137,6 +137,9 @@ namespace PDFSign.Tests
             Assert.Equal(3, plugin.DeleteSignature(twice, second, ""));
             Assert.Equal(0, plugin.DeleteSignature(twice, second, Fixtures.CertB64()));
             Assert.Equal(File.ReadAllBytes(Sealed(false)), File.ReadAllBytes(twice));
+            string byStore = Sealed(true);
+            Fixtures.InStore(() => Assert.Equal(0, plugin.DeleteSignature(byStore, second, "")));
+            Assert.Equal(File.ReadAllBytes(twice), File.ReadAllBytes(byStore));
 
             string again = Sealed(true);
             Assert.Equal(0, plugin.DeleteAllSignature(again, second + ";" + first));
