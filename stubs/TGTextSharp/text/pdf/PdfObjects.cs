@@ -291,11 +291,6 @@ namespace TGTextSharp.text.pdf
             return this;
         }
 
-        public bool IsHexWriting()
-        {
-            return m_hex;
-        }
-
         public byte[] GetOriginalBytes()
         {
             return m_bytes;
@@ -666,11 +661,6 @@ namespace TGTextSharp.text.pdf
     {
         internal PRIndirectReference(PdfReader reader, int number, int generation) : base(number, generation, reader)
         {
-        }
-
-        public PdfReader Reader
-        {
-            get { return (PdfReader)Source; }
         }
     }
 }
