@@ -144,8 +144,9 @@ namespace TGTextSharp.text.pdf
             return "TGImg" + (++m_imageCount);
         }
 
-        /// <summary>Writes this writer's body objects that are not written yet, and those they bring in.</summary>
-        internal void WriteBody(PdfFileWriter file, PdfEncryption crypt, HashSet<int> written)
+        /// <summary>Writes this writer's body objects that are not written yet, and those they bring in
+        /// (the object numbered plain, an /Encrypt dictionary, unencrypted).</summary>
+        internal void WriteBody(PdfFileWriter file, PdfEncryption crypt, HashSet<int> written, int plain)
         {
             while (true)
             {
@@ -156,7 +157,7 @@ namespace TGTextSharp.text.pdf
                 }
                 if (next < 0) break;
                 written.Add(next);
-                file.WriteObject(next, 0, m_body[next], crypt, this);
+                file.WriteObject(next, 0, m_body[next], next == plain ? null : crypt, this);
             }
         }
 
@@ -206,7 +207,7 @@ namespace TGTextSharp.text.pdf
 
             PdfFileWriter file = new PdfFileWriter(null);
             HashSet<int> written = new HashSet<int>();
-            WriteBody(file, null, written);
+            WriteBody(file, null, written, 0);
             WriteUnused(file, written, 1);
             PdfDictionary trailer = new PdfDictionary();
             trailer.Put(PdfName.SIZE, new PdfNumber(m_next));
@@ -491,7 +492,7 @@ namespace TGTextSharp.text.pdf
         }
 
         /// <summary>The document with the reader's changes and what was added: whole, or as an update after the
-        /// original bytes. cryptoNumber's offset in the result is given back.</summary>
+        /// original bytes; the offsets of the objects written are given back.</summary>
         internal byte[] Serialize(bool incremental, out SortedDictionary<int, long> offsets)
         {
             ApplyOverContent();
@@ -520,16 +521,7 @@ namespace TGTextSharp.text.pdf
                 written.Add(n);
                 file.WriteObject(n, m_reader.GenerationOf(n), obj, n == encryptNumber ? null : crypt, m_writer);
             }
-            // the new objects; the new /Encrypt dictionary itself is never encrypted
-            while (true)
-            {
-                int before = written.Count;
-                foreach (int n in new List<int>(m_writer.m_body.Keys))
-                {
-                    if (written.Add(n)) file.WriteObject(n, 0, m_writer.m_body[n], n == encryptNumber ? null : crypt, m_writer);
-                }
-                if (written.Count == before) break;
-            }
+            m_writer.WriteBody(file, crypt, written, encryptNumber);
             m_writer.WriteUnused(file, written, incremental ? m_reader.XrefSize : 1);
             trailer.Put(PdfName.SIZE, new PdfNumber(Math.Max(m_writer.NextNumber, m_reader.XrefSize)));
             if (incremental) trailer.Put(PdfName.PREV, new PdfNumber(m_reader.LastXref));
