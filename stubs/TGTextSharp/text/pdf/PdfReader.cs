@@ -337,7 +337,7 @@ namespace TGTextSharp.text.pdf
                 // objects read before the key was known are read again
                 m_objects.Clear();
                 m_snapshots.Clear();
-                m_objects[m_encryptNumber] = encDict;
+                if (m_encryptNumber >= 0) Keep(m_encryptNumber, encDict);
             }
             if (GetPdfObject(m_trailer.Get(PdfName.ROOT)) as PdfDictionary == null) throw new IOException("the document has no catalog");
         }
