@@ -115,11 +115,6 @@ namespace TGTextSharp.text.pdf
             m_value = value;
         }
 
-        public double DoubleValue
-        {
-            get { return m_value; }
-        }
-
         public float FloatValue
         {
             get { return (float)m_value; }
@@ -504,11 +499,6 @@ namespace TGTextSharp.text.pdf
         public ICollection<PdfName> Keys
         {
             get { return m_keys.ToArray(); }
-        }
-
-        public int Size
-        {
-            get { return m_keys.Count; }
         }
 
         public PdfObject GetDirectObject(PdfName key)
