@@ -78,6 +78,29 @@ namespace PDFSign.Tests
             return Run("pdftotext", "-enc UTF-8 " + pdf + " -");
         }
 
+        /// <summary>Where pdftotext -bbox finds the word: page, centre x and centre y from the bottom, in points.</summary>
+        public static System.Collections.Generic.List<double[]> WordCentres(string pdf, string word)
+        {
+            System.Collections.Generic.List<double[]> centres = new System.Collections.Generic.List<double[]>();
+            int page = 0;
+            double height = 0;
+            foreach (string line in Run("pdftotext", "-enc UTF-8 -bbox " + pdf + " -").Split('\n'))
+            {
+                System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(line, "<page width=\"[0-9.]+\" height=\"([0-9.]+)\"");
+                if (m.Success)
+                {
+                    page++;
+                    height = double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+                }
+                m = System.Text.RegularExpressions.Regex.Match(line, "xMin=\"([0-9.]+)\" yMin=\"([0-9.]+)\" xMax=\"([0-9.]+)\" yMax=\"([0-9.]+)\">(.*)</word>");
+                if (!m.Success || System.Net.WebUtility.HtmlDecode(m.Groups[5].Value) != word) continue;
+                double[] box = new double[4];
+                for (int i = 0; i < 4; i++) box[i] = double.Parse(m.Groups[i + 1].Value, System.Globalization.CultureInfo.InvariantCulture);
+                centres.Add(new[] { page, (box[0] + box[2]) / 2, height - (box[1] + box[3]) / 2 });
+            }
+            return centres;
+        }
+
         /// <summary>The colour at a point (in points from the top-left) of a page rendered at 72 dpi.</summary>
         public static Color PixelAt(string pdf, int page, int x, int y)
         {

@@ -16,11 +16,12 @@ namespace PDFSign.Tests
             string found = plugin.SearchKeyword(pdf, "甲方签字处");
             string[] places = found.Split('|');
             Assert.Equal(2, places.Length);
-            // pdftotext -bbox: the word on page 1 spans x 56.8-106.8 and y 66.9-79.9 from the top; on page 2 x 146.8-196.8, y 55.6-68.6
+            // the places pdftotext -bbox gives the word in the same file, whatever fonts laid it out
+            System.Collections.Generic.List<double[]> expected = Fixtures.WordCentres(pdf, "甲方签字处");
             double[] first = Array.ConvertAll(places[0].Split(','), s => double.Parse(s, CultureInfo.InvariantCulture));
             double[] second = Array.ConvertAll(places[1].Split(','), s => double.Parse(s, CultureInfo.InvariantCulture));
-            Assert.Equal(new[] { 1.0, 81.8, 842 - 73.4 }, first, new Near());
-            Assert.Equal(new[] { 2.0, 171.8, 842 - 62.1 }, second, new Near());
+            Assert.Equal(expected[0], first, new Near());
+            Assert.Equal(expected[1], second, new Near());
 
             Assert.Equal("", plugin.SearchKeyword(pdf, "absent"));
             Assert.Equal("", plugin.SearchKeyword(pdf, ""));
