@@ -305,10 +305,10 @@ namespace LanvaNia
         {
             tgLog.logWrite("-----------------------------------GetFileContent 1");
             string fileContent = "";
+            PdfReader pdfReader = null;
+            FileStream fs = null;
             try
             {
-                PdfReader pdfReader = null;
-
                 pdfReader = new PdfReader(filePath, m_pdfPassword);
                 if (null == pdfReader || null == pdfReader.AcroForm)
                     return "";
@@ -324,7 +324,7 @@ namespace LanvaNia
                 PdfArray ba = v.GetAsArray(PdfName.BYTERANGE);
                 long[] gaps = ba.AsLongArray();
 
-                FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+                fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 TGTextSharp.text.io.RandomAccessSourceFactory rasf = new TGTextSharp.text.io.RandomAccessSourceFactory();
                 TGTextSharp.text.io.IRandomAccessSource ras = rasf.CreateSource(fs);
 
@@ -349,6 +349,11 @@ namespace LanvaNia
             {
                 tgLog.logWrite(e.Message);
                 return "";
+            }
+            finally
+            {
+                if (null != pdfReader) pdfReader.Close();
+                if (null != fs) fs.Close();
             }
             return fileContent;
          }
@@ -580,7 +585,7 @@ namespace LanvaNia
             if (!String.IsNullOrEmpty(color))
             {
                 String[] rgbStrs = color.Split(',');
-                if (rgbStrs.Length > 1 && rgbStrs.Length <= 3)
+                if (rgbStrs.Length > 2 && rgbStrs.Length <= 3)
                 {
                     rgbInt[0] = Convert.ToInt32(rgbStrs[0]);
                     rgbInt[1] = Convert.ToInt32(rgbStrs[1]);
@@ -629,7 +634,7 @@ namespace LanvaNia
                     {
                         w = w + oneTextWidth;
                     }
-                    if (w >= imgWidth)
+                    if (w >= imgWidth && changeci > 0 && textContent[changeci - 1] != '\n')
                     {
                         textContent = textContent.Insert(changeci, "\n");
                         w = 0;
@@ -1917,9 +1922,10 @@ namespace LanvaNia
             Document doc = null;
             PdfWriter writer = null;
             System.Drawing.Image frameImage = null;
+            System.Drawing.Image tifImage = null;
             try
             {
-                System.Drawing.Image tifImage = System.Drawing.Image.FromFile(tifPath);
+                tifImage = System.Drawing.Image.FromFile(tifPath);
                 System.Guid frameGuid = (System.Guid)tifImage.FrameDimensionsList.GetValue(0);
                 System.Drawing.Imaging.FrameDimension dimension = new System.Drawing.Imaging.FrameDimension(frameGuid);
                 int frameCount = tifImage.GetFrameCount(dimension);
@@ -1939,6 +1945,7 @@ namespace LanvaNia
                     }
                     Image pageImage = Image.GetInstance(frameImage, System.Drawing.Imaging.ImageFormat.Png);
                     doc.Add(pageImage);
+                    frameImage.Dispose();
                 }
             }
             catch (Exception e)
@@ -1946,6 +1953,7 @@ namespace LanvaNia
                 tgLog.logWrite(e.Message);
                 answer = 1;
             }
+            if (null != tifImage) tifImage.Dispose();
             if (doc != null && doc.IsOpen())
             {
                 doc.Close();
@@ -2091,11 +2099,12 @@ namespace LanvaNia
         public string GetFileContentHashEx(System.String filePath, int xrefId)
         {
             string hashB64 = "";
+            PdfReader pdfReader = null;
+            FileStream fs = null;
             try
             {
                 if (m_signInfo == null) m_signInfo = new Signature();
 
-                PdfReader pdfReader = null;
                 pdfReader = new PdfReader(filePath, m_pdfPassword);
                 if (null == pdfReader || null == pdfReader.AcroForm) return "";
 
@@ -2110,7 +2119,7 @@ namespace LanvaNia
                 PdfArray ba = v.GetAsArray(PdfName.BYTERANGE);
                 long[] gaps = ba.AsLongArray();
 
-                FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+                fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 TGTextSharp.text.io.RandomAccessSourceFactory rasf = new TGTextSharp.text.io.RandomAccessSourceFactory();
                 TGTextSharp.text.io.IRandomAccessSource ras = rasf.CreateSource(fs);
 
@@ -2130,6 +2139,11 @@ namespace LanvaNia
             {
                 tgLog.logWrite(e.Message);
                 return "";
+            }
+            finally
+            {
+                if (null != pdfReader) pdfReader.Close();
+                if (null != fs) fs.Close();
             }
             return hashB64;
         }
@@ -2441,7 +2455,8 @@ namespace LanvaNia
                     sizeDic.Add(PdfName.CONTENTS, (SIGN_RANGE_SIZE * 2 + 2));
                     m_signatureAppearance.PreClose(sizeDic, true, m_signInfo.MergeRange);
 
-                    AddSignData(m_signInfo.MergeSignResult, m_signInfo.MergeHashB64, true);
+                    if ((ret = AddSignData(m_signInfo.MergeSignResult, m_signInfo.MergeHashB64, true)) > 0)
+                        return ret;
 
                     needMergeHash = GetOutputB64();
 
@@ -2492,6 +2507,7 @@ namespace LanvaNia
                 {
                     if (string.IsNullOrEmpty(file)) continue;
 
+                    if (null != pdfReader) pdfReader.Close();
                     pdfReader = new PdfReader(file, m_pdfPassword);
                     for (int page = 1; page <= pdfReader.NumberOfPages; page++)
                     {
@@ -2744,6 +2760,7 @@ namespace LanvaNia
                 int idcont = xrefList.Length;
                 for (int i = 0; i < idcont; i++)
                 {
+                    if (null != pdfReader) pdfReader.Close();
                     pdfReader = new PdfReader(filePath, m_pdfPassword);
                     if (null == pdfReader) return 1;
                     if (null == pdfReader.AcroForm) //此pdf文件不存在或是空文件
@@ -2793,6 +2810,7 @@ namespace LanvaNia
             catch (Exception e)
             {
                 tgLog.logWrite(e.Message);
+                if (null != pdfReader) pdfReader.Close();
                 return 9;
             }
             return 0;
@@ -3634,11 +3652,11 @@ namespace LanvaNia
             info.Append("</rect>");
 
             info.Append("<date>");
-            info.Append(annDict.GetAsString(PdfName.M).ToString());
+            info.Append(annDict.GetAsString(PdfName.M));
             info.Append("</date>");
 
             info.Append("<author>");
-            info.Append(annDict.GetAsString(PdfName.T).ToString());
+            info.Append(annDict.GetAsString(PdfName.T));
             info.Append("</author>");
 
             info.Append("<content>");
@@ -3745,7 +3763,7 @@ namespace LanvaNia
                         int number = point.Number;
                         if (id == point.Number)
                         {
-                            info.Append(GetCommentInfo(page, obj));
+                            info.Append(GetCommentInfo(pageNumber, obj));
                             annotationsArray.Remove(commentIndex);
                             retFlag = true;
                             ret = 0;

@@ -127,6 +127,10 @@ namespace PDFSign.Tests
                 Assert.True(img.Height >= 55);
             }
             Assert.Equal("", m_plugin.GenerateImage("", 0, 20, "255,0,0", 100, 50));
+            // narrower than one character: each character stands on a line of its own
+            System.Threading.Tasks.Task<string> narrow = System.Threading.Tasks.Task.Run(() => m_plugin.GenerateImage("印章", 0, 20, "255,0,0", 5, 50));
+            Assert.True(narrow.Wait(30000), "GenerateImage returns");
+            Assert.NotEmpty(narrow.Result);
         }
 
         [Fact]

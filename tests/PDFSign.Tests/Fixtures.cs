@@ -47,6 +47,12 @@ namespace PDFSign.Tests
             }
         }
 
+        /// <summary>How many of this process's open file descriptors point at the file.</summary>
+        public static int OpenHandles(string path)
+        {
+            return Run("ls", "-l /proc/" + Process.GetCurrentProcess().Id + "/fd").Split(new[] { " -> " + path + "\n" }, StringSplitOptions.None).Length - 1;
+        }
+
         /// <summary>A picture: a red ellipse with a blue square, on transparency (PNG) or white (other formats).</summary>
         public static string Picture(string name, ImageFormat format, int width, int height)
         {

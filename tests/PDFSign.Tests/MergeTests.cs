@@ -21,6 +21,7 @@ namespace PDFSign.Tests
             plugin.SetReader(src, "");
             Assert.Equal(0, Fixtures.Seal(plugin, Fixtures.SealXml(Fixtures.CertB64(), 1, "2", 400, 300, ""), null));
 
+            string unsigned = plugin.GetMergeInfo();
             string info = null;
             Fixtures.InStore(() => info = plugin.GetMergeInfo());
             XmlDocument doc = new XmlDocument();
@@ -44,6 +45,8 @@ namespace PDFSign.Tests
             Assert.Equal("", plugin.GetMergeInfo());
             Assert.Equal(1035, new PDFSignImpl().mergePdf(src, "", "not xml", Fixtures.PathOf("merge-bad.pdf")));
             Assert.Equal(1002, new PDFSignImpl().mergePdf(Fixtures.PathOf("absent.pdf"), "", info, Fixtures.PathOf("merge-bad.pdf")));
+            // merge information made without the signer's key in the store carries no signature to write
+            Assert.Equal(1030, new PDFSignImpl().mergePdf(src, "", unsigned, Fixtures.PathOf("merge-bad.pdf")));
         }
     }
 }

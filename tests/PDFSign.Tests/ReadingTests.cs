@@ -122,6 +122,7 @@ namespace PDFSign.Tests
             Assert.Equal(m_hashes[1], plugin.GetFileContentHashEx(twice, second));
             Assert.Equal(m_contents[0], plugin.GetFileContentEx(twice, first));
             Assert.Equal(Convert.ToBase64String(SHA1.Create().ComputeHash(Convert.FromBase64String(plugin.GetFileContentEx(twice, second)))), m_hashes[1]);
+            Assert.Equal(0, Fixtures.OpenHandles(twice));
         }
 
         [Fact]
