@@ -47,6 +47,9 @@ namespace PDFSign.Tests
             Assert.Equal(1002, new PDFSignImpl().mergePdf(Fixtures.PathOf("absent.pdf"), "", info, Fixtures.PathOf("merge-bad.pdf")));
             // merge information made without the signer's key in the store carries no signature to write
             Assert.Equal(1030, new PDFSignImpl().mergePdf(src, "", unsigned, Fixtures.PathOf("merge-bad.pdf")));
+            // a seal on each named page where no named page is in the document
+            string beyond = info.Replace("<signType>1</signType>", "<signType>2</signType>").Replace("<pageNo>1</pageNo>", "<pageNo>5-6</pageNo>");
+            Assert.Equal(1024, new PDFSignImpl().mergePdf(src, "", beyond, Fixtures.PathOf("merge-bad.pdf")));
         }
     }
 }

@@ -561,7 +561,7 @@ namespace LanvaNia.tgtext.sign
                 {
                     realGroupNum++;
                     int nQFReduceNum = (nPLimitPerPage - nRemain) / realGroupNum;   // 最后余下的部分，平均会少/多几个QF
-                    double dtemp = (nPLimitPerPage - nRemain) / realGroupNum;       // 最后余下的部分，会平均会少/多几个QF（计算修正）
+                    double dtemp = (double)(nPLimitPerPage - nRemain) / realGroupNum;       // 最后余下的部分，会平均会少/多几个QF（计算修正）
                     if (dtemp - nQFReduceNum >= 0.5) nQFReduceNum++;                 // 修正计算结果
                     nQFNumPerPage = nPLimitPerPage - nQFReduceNum;
                 }
@@ -674,7 +674,7 @@ namespace LanvaNia.tgtext.sign
                 case 2:     // 等比文档
                     if (null == (sealImage = this.seal.SealInfo.Picture.GetImage()))
                         return 1023;
-                    if (null == (pageNums = GetPageNums(stp.Reader.NumberOfPages)))
+                    if (null == (pageNums = GetPageNums(stp.Reader.NumberOfPages)) || pageNums.Length == 0)
                         return 1024;   //nothing is allow
                     posPage = pageNums[0];
                     if (null == (area = GetSealArea()))     //出错，退出
