@@ -1082,7 +1082,7 @@ namespace LanvaNia
                 info.Append("<signId>").Append(signId).Append("</signId>");
                 info.Append("<sealType>").Append(sealType).Append("</sealType>");
                 info.Append("<isCloud>").Append(isCloud).Append("</isCloud>");
-                info.Append("<sealName>").Append(sealName).Append("</sealName>");
+                info.Append("<sealName>").Append(System.Security.SecurityElement.Escape(sealName)).Append("</sealName>");
                 info.Append("<picData>").Append(picData[picId]).Append("</picData>");
                 info.Append("<isSealToGray>").Append(sealTemp.SealInfo.Property.IsSealToGray).Append("</isSealToGray>");
                 info.Append("</signInfo>");

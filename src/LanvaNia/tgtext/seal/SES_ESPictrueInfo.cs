@@ -112,6 +112,7 @@ namespace LanvaNia.tgtext.seal
                 System.Drawing.Image img = System.Drawing.Image.FromStream(ms);
                 float imgWidth = img.Width;
                 float imgHeight = img.Height;
+                img.Dispose();
 
                 float wScale = imgWidth / width;
                 float hScale = imgHeight / height;
@@ -258,6 +259,7 @@ namespace LanvaNia.tgtext.seal
             }
 
             g.Dispose();
+            imgAttributes.Dispose();
             return bmpTmp;
         }
         /// <summary>
@@ -393,6 +395,8 @@ namespace LanvaNia.tgtext.seal
                 {
                     img = TGTextSharp.text.Image.GetInstance(bmpTmp, System.Drawing.Imaging.ImageFormat.Png);
                 }
+                bmpTmp.Dispose();
+                aa.Dispose();
             }
             catch (Exception ex)
             {
@@ -458,7 +462,10 @@ namespace LanvaNia.tgtext.seal
                         tempBmp = TGTextSharp.text.Image.GetInstance(divisionBmp, System.Drawing.Imaging.ImageFormat.Png);
                     }
                     imgLst.Add(tempBmp);
+                    divisionBmp.Dispose();
                 }
+                opacityBmp.Dispose();
+                img.Dispose();
             }
             catch (Exception e)
             {

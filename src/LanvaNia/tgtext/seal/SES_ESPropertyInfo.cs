@@ -23,13 +23,13 @@ namespace LanvaNia.tgtext.seal
             sb.Append(type);
             sb.Append("</type>");
             sb.Append("<name>");
-            sb.Append(name);
+            sb.Append(System.Security.SecurityElement.Escape(name));
             sb.Append("</name>");
             sb.Append("<cert>");
-            sb.Append(cert);
+            sb.Append(System.Security.SecurityElement.Escape(cert));
             sb.Append("</cert>");
             sb.Append("<createDate>");
-            sb.Append(createDate.ToString());
+            sb.Append(createDate.ToString("yyyy-MM-dd HH:mm:ss"));
             sb.Append("</createDate>");
             sb.Append("<isSealToGray>");
             sb.Append(isSealToGray);
@@ -103,7 +103,7 @@ namespace LanvaNia.tgtext.seal
                 //印章创建时间
                 tempData = XmlUtil.GetElementText(niInfo, "createDate");
                 if (!string.IsNullOrEmpty(tempData))
-                    createDate = Convert.ToDateTime(tempData);
+                    createDate = Convert.ToDateTime(tempData, System.Globalization.CultureInfo.InvariantCulture);
 
                 //是否印章灰色或黑白，默认1 灰色
                 tempData = XmlUtil.GetElementText(niInfo, "isSealToGray");

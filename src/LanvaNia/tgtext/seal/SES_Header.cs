@@ -17,13 +17,13 @@ namespace LanvaNia.tgtext.seal
 
             sb.Append("<Header>");
             sb.Append("<ID>");
-            sb.Append(ID);
+            sb.Append(System.Security.SecurityElement.Escape(ID));
             sb.Append("</ID>");
             sb.Append("<version>");
-            sb.Append(version);
+            sb.Append(System.Security.SecurityElement.Escape(version));
             sb.Append("</version>");
             sb.Append("<Vid>");
-            sb.Append(Vid);
+            sb.Append(System.Security.SecurityElement.Escape(Vid));
             sb.Append("</Vid>");
             sb.Append("<length>");
             sb.Append(length);

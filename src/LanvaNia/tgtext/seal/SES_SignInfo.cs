@@ -26,7 +26,7 @@ namespace LanvaNia.tgtext.seal
             sb.Append(signData);
             sb.Append("</signData>");
             sb.Append("<signDate>");
-            sb.Append(signDate.ToString());
+            sb.Append(signDate.ToString("yyyy-MM-dd HH:mm:ss"));
             sb.Append("</signDate>");
             sb.Append("</SignInfo>");
             return sb.ToString();
@@ -81,7 +81,7 @@ namespace LanvaNia.tgtext.seal
                 {
                     return 2;
                 }
-                signDate = Convert.ToDateTime(tempData);
+                signDate = Convert.ToDateTime(tempData, System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (Exception ex)
             {

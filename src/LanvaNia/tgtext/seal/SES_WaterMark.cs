@@ -123,6 +123,7 @@ namespace LanvaNia.tgtext.seal
             System.Drawing.SizeF m_sizeF = new System.Drawing.SizeF();
             for (int i = 0; i < fontSize.Length; i++)
             {
+                if (null != drawFont) drawFont.Dispose();
                 drawFont = new System.Drawing.Font("Arial Black", fontSize[i], System.Drawing.FontStyle.Bold);
                 m_sizeF = grap.MeasureString(content, drawFont);
                 if ((ushort)m_sizeF.Width < (ushort)width)
@@ -138,6 +139,8 @@ namespace LanvaNia.tgtext.seal
             System.Drawing.Brush b = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(50, red, green, blue));//分别为透明度，R,G,B。 
             grap.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
             grap.DrawString(content, drawFont, b, (width - m_sizeF.Width) / 2, height / 2 - m_sizeF.Height / 2, format);
+            b.Dispose();
+            drawFont.Dispose();
         }
 
         private void DrawWMImage(System.Drawing.Graphics grap, int width, int height, System.Drawing.Imaging.ImageAttributes imageAtt)
@@ -147,12 +150,12 @@ namespace LanvaNia.tgtext.seal
                 using(System.Drawing.Image imgW = System.Drawing.Image.FromFile(imgPath))
                 {
                     System.Drawing.Bitmap bmpTmp = new System.Drawing.Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                    System.Drawing.Graphics grapTmp = System.Drawing.Graphics.FromImage(bmpTmp);
-                    grapTmp.DrawImage(imgW, new System.Drawing.Rectangle(0, 0, width / 2, height / 2), new System.Drawing.Rectangle(0, 0, imgW.Width, imgW.Height), System.Drawing.GraphicsUnit.Pixel);
-                    grapTmp.Dispose();
+                    using (System.Drawing.Graphics grapTmp = System.Drawing.Graphics.FromImage(bmpTmp))
+                        grapTmp.DrawImage(imgW, new System.Drawing.Rectangle(0, 0, width / 2, height / 2), new System.Drawing.Rectangle(0, 0, imgW.Width, imgW.Height), System.Drawing.GraphicsUnit.Pixel);
 
                     bmpTmp.MakeTransparent(System.Drawing.Color.White);
-                    grap.DrawImage(bmpTmp, new System.Drawing.Rectangle(height / 4, height / 4, height / 2, height / 2), 0, 0, height / 2, height / 2, System.Drawing.GraphicsUnit.Pixel, imageAtt);
+                    grap.DrawImage(bmpTmp, new System.Drawing.Rectangle(width / 4, height / 4, width / 2, height / 2), 0, 0, width / 2, height / 2, System.Drawing.GraphicsUnit.Pixel, imageAtt);
+                    bmpTmp.Dispose();
                     imgW.Dispose();
                     
                 }
