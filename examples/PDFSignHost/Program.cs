@@ -15,12 +15,14 @@ namespace PDFSignHost
     {
         public static string Sign(string pfxPath, string password, string hashB64)
         {
-            X509Certificate2 cert = new X509Certificate2(pfxPath, password, X509KeyStorageFlags.Exportable);
-            SignedCms cms = new SignedCms(new ContentInfo(Convert.FromBase64String(hashB64)), false);
-            CmsSigner signer = new CmsSigner(cert);
-            signer.IncludeOption = X509IncludeOption.EndCertOnly;
-            cms.ComputeSignature(signer, false);
-            return Convert.ToBase64String(cms.Encode());
+            using (X509Certificate2 cert = new X509Certificate2(pfxPath, password, X509KeyStorageFlags.Exportable))
+            {
+                SignedCms cms = new SignedCms(new ContentInfo(Convert.FromBase64String(hashB64)), false);
+                CmsSigner signer = new CmsSigner(cert);
+                signer.IncludeOption = X509IncludeOption.EndCertOnly;
+                cms.ComputeSignature(signer, false);
+                return Convert.ToBase64String(cms.Encode());
+            }
         }
 
         /// <summary>Runs one line against the plug-in; returns what it prints.</summary>
