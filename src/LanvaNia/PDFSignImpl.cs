@@ -1036,7 +1036,7 @@ namespace LanvaNia
                 string seal = XmlUtil.GetSingleNodeText(doc, @"/Signature/seal");
 
                 SESeal sealTemp = new SESeal();
-                sealTemp.LoatByXML(seal, null);
+                sealTemp.LoadByXML(seal, null);
                 sealType = sealTemp.SealInfo.Property.Type;
                 if (!String.IsNullOrEmpty(type) && type.CompareTo("0") != 0 && type.CompareTo(sealType) != 0) return "";
 

@@ -143,37 +143,37 @@ namespace LanvaNia.tgtext.seal
         {
             try
             {
-                XmlElement niInfo = null;
+                XmlElement picInfo = null;
                 string tempData = null;
 
-                niInfo = XmlUtil.GetElement(sealInfo, "PictrueInfo");
-                if (null == niInfo)
+                picInfo = XmlUtil.GetElement(sealInfo, "PictrueInfo");
+                if (null == picInfo)
                 {
                     return 2;
                 }
 
-                tempData = XmlUtil.GetElementText(niInfo, "type");
+                tempData = XmlUtil.GetElementText(picInfo, "type");
                 if (string.IsNullOrEmpty(tempData))
                 {
                     return 2;
                 }
                 type = tempData;
 
-                tempData = XmlUtil.GetElementText(niInfo, "data");
+                tempData = XmlUtil.GetElementText(picInfo, "data");
                 if (string.IsNullOrEmpty(tempData))
                 {
                     return 2;
                 }
                 data = tempData;
 
-                tempData = XmlUtil.GetElementText(niInfo, "width");
+                tempData = XmlUtil.GetElementText(picInfo, "width");
                 if (string.IsNullOrEmpty(tempData))
                 {
                     return 2;
                 }
                 width = Convert.ToSingle(tempData);
 
-                tempData = XmlUtil.GetElementText(niInfo, "height");
+                tempData = XmlUtil.GetElementText(picInfo, "height");
                 if (string.IsNullOrEmpty(tempData))
                 {
                     return 2;
@@ -272,14 +272,14 @@ namespace LanvaNia.tgtext.seal
             TGTextSharp.text.Image img = null;
             string FileTempDir = System.IO.Path.GetTempPath();
             string tempSuffix = ".png";
-            string sourseFile = FileTempDir + "\\sourceFile" + System.Environment.TickCount + tempSuffix;
+            string sourceFile = FileTempDir + "\\sourceFile" + System.Environment.TickCount + tempSuffix;
             string desFile = FileTempDir + "\\despFile" + System.Environment.TickCount + tempSuffix;
             try
             {
                 
-                bmpTmp.Save(sourseFile);
+                bmpTmp.Save(sourceFile);
                 long flag = 0;
-                long res = FormartTransparent(sourseFile, desFile, ref flag);
+                FormartTransparent(sourceFile, desFile, ref flag);
 
                 if (0 == flag)
                 {
@@ -292,7 +292,7 @@ namespace LanvaNia.tgtext.seal
             }
             finally
             {
-                System.IO.File.Delete(sourseFile);
+                System.IO.File.Delete(sourceFile);
                 System.IO.File.Delete(desFile);
             }
             return img;
@@ -331,16 +331,16 @@ namespace LanvaNia.tgtext.seal
             {
                 string FileTempDir = System.IO.Path.GetTempPath();
                 string tempSuffix = ".png";
-                string sourseFile = FileTempDir + "\\bmpFile" + System.Environment.TickCount + tempSuffix;
-                bmp.Save(sourseFile);
+                string sourceFile = FileTempDir + "\\bmpFile" + System.Environment.TickCount + tempSuffix;
+                bmp.Save(sourceFile);
                 System.IO.Stream fs;
-                if (System.IO.File.Exists(sourseFile))
+                if (System.IO.File.Exists(sourceFile))
                 {
-                    fs = new FileStream(sourseFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+                    fs = new FileStream(sourceFile, FileMode.Open, FileAccess.Read, FileShare.Read);
                     if (null != fs)
                     {
                         byte[] imageByte = new byte[fs.Length];
-                        int r = fs.Read(imageByte, 0, (int)fs.Length);
+                        fs.Read(imageByte, 0, (int)fs.Length);
 
                         if (index <= 1)
                         {
@@ -353,7 +353,7 @@ namespace LanvaNia.tgtext.seal
                         }
                         fs.Close();
                     }
-                    System.IO.File.Delete(sourseFile);
+                    System.IO.File.Delete(sourceFile);
                 }
             }
             catch (Exception ex)
@@ -381,9 +381,9 @@ namespace LanvaNia.tgtext.seal
             {
                 byte[] dataSrc = Convert.FromBase64String(data);
                 System.IO.MemoryStream ms = new System.IO.MemoryStream(dataSrc, 0, dataSrc.Length);
-                System.Drawing.Image aa = System.Drawing.Image.FromStream(ms);
+                System.Drawing.Image srcImage = System.Drawing.Image.FromStream(ms);
 
-                System.Drawing.Bitmap bmpTmp = opacityImgalpha(aa, aa.Width, aa.Height, 0, 0);
+                System.Drawing.Bitmap bmpTmp = opacityImgalpha(srcImage, srcImage.Width, srcImage.Height, 0, 0);
 
                 GetBitmapB64Str(bmpTmp);
                 if (5 == m_ProjectFlag && 1 == isSealToGray)
@@ -396,7 +396,7 @@ namespace LanvaNia.tgtext.seal
                     img = TGTextSharp.text.Image.GetInstance(bmpTmp, System.Drawing.Imaging.ImageFormat.Png);
                 }
                 bmpTmp.Dispose();
-                aa.Dispose();
+                srcImage.Dispose();
             }
             catch (Exception ex)
             {
@@ -446,7 +446,7 @@ namespace LanvaNia.tgtext.seal
                 //临时切割后的印章图片
                 System.Drawing.Bitmap divisionBmp = null;
                 //切割后的印章图片进行透明度处理后得到的最终图片
-                Image tempBmp = null;
+                Image pieceImage = null;
                 for (int i = 0; i < sealCount; i++)
                 {
                     //按图片切割方式切割印章
@@ -455,13 +455,13 @@ namespace LanvaNia.tgtext.seal
                     if(5== m_ProjectFlag && 1== isSealToGray)
                     {
                         divisionBmp = ToGray(divisionBmp);
-                        tempBmp = TGTextSharp.text.Image.GetInstance(divisionBmp, System.Drawing.Imaging.ImageFormat.Png);
+                        pieceImage = TGTextSharp.text.Image.GetInstance(divisionBmp, System.Drawing.Imaging.ImageFormat.Png);
                     }
-                    else if (null == (tempBmp = GetTransparentImage(divisionBmp)))
+                    else if (null == (pieceImage = GetTransparentImage(divisionBmp)))
                     {
-                        tempBmp = TGTextSharp.text.Image.GetInstance(divisionBmp, System.Drawing.Imaging.ImageFormat.Png);
+                        pieceImage = TGTextSharp.text.Image.GetInstance(divisionBmp, System.Drawing.Imaging.ImageFormat.Png);
                     }
-                    imgLst.Add(tempBmp);
+                    imgLst.Add(pieceImage);
                     divisionBmp.Dispose();
                 }
                 opacityBmp.Dispose();

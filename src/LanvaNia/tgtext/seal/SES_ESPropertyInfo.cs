@@ -67,17 +67,17 @@ namespace LanvaNia.tgtext.seal
         {
             try
             {
-                XmlElement niInfo = null;
+                XmlElement propInfo = null;
                 string tempData = null;
 
-                niInfo = XmlUtil.GetElement(sealInfo, "PropertyInfo");
-                if (null == niInfo)
+                propInfo = XmlUtil.GetElement(sealInfo, "PropertyInfo");
+                if (null == propInfo)
                 {
                     return 2;
                 }
 
                 //印章类型(1 图片签章；2 自定义签章)
-                tempData = XmlUtil.GetElementText(niInfo, "type");
+                tempData = XmlUtil.GetElementText(propInfo, "type");
                 if (string.IsNullOrEmpty(tempData))
                 {
                     return 2;
@@ -85,7 +85,7 @@ namespace LanvaNia.tgtext.seal
                 type = tempData;
 
                 //印章名称
-                tempData = XmlUtil.GetElementText(niInfo, "name");
+                tempData = XmlUtil.GetElementText(propInfo, "name");
                 if (string.IsNullOrEmpty(tempData))
                 {
                     return 2;
@@ -93,7 +93,7 @@ namespace LanvaNia.tgtext.seal
                 name = tempData;
 
                 //印章人信息
-                tempData = XmlUtil.GetElementText(niInfo, "cert");
+                tempData = XmlUtil.GetElementText(propInfo, "cert");
                 if (string.IsNullOrEmpty(tempData))
                 {
                     return 2;
@@ -101,12 +101,12 @@ namespace LanvaNia.tgtext.seal
                 cert = tempData;
 
                 //印章创建时间
-                tempData = XmlUtil.GetElementText(niInfo, "createDate");
+                tempData = XmlUtil.GetElementText(propInfo, "createDate");
                 if (!string.IsNullOrEmpty(tempData))
                     createDate = Convert.ToDateTime(tempData, System.Globalization.CultureInfo.InvariantCulture);
 
                 //是否印章灰色或黑白，默认1 灰色
-                tempData = XmlUtil.GetElementText(niInfo, "isSealToGray");
+                tempData = XmlUtil.GetElementText(propInfo, "isSealToGray");
                 if (!string.IsNullOrEmpty(tempData))
                     isSealToGray = tempData;
                 else

@@ -120,13 +120,13 @@ namespace LanvaNia.tgtext.seal
         {
             int[] fontSize ={ 90, 80, 70, 60, 50, 48, 46, 44, 42, 40, 38, 36, 34, 32, 30, 28, 26, 24, 22, 20, 18, 16, 14, 12, 10, 8, 6, 4 };
             System.Drawing.Font drawFont = null;
-            System.Drawing.SizeF m_sizeF = new System.Drawing.SizeF();
+            System.Drawing.SizeF textSize = new System.Drawing.SizeF();
             for (int i = 0; i < fontSize.Length; i++)
             {
                 if (null != drawFont) drawFont.Dispose();
                 drawFont = new System.Drawing.Font("Arial Black", fontSize[i], System.Drawing.FontStyle.Bold);
-                m_sizeF = grap.MeasureString(content, drawFont);
-                if ((ushort)m_sizeF.Width < (ushort)width)
+                textSize = grap.MeasureString(content, drawFont);
+                if ((ushort)textSize.Width < (ushort)width)
                 {
                     break;
                 }
@@ -138,7 +138,7 @@ namespace LanvaNia.tgtext.seal
             // Draw semi-transparent string
             System.Drawing.Brush b = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(50, red, green, blue));//分别为透明度，R,G,B。 
             grap.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
-            grap.DrawString(content, drawFont, b, (width - m_sizeF.Width) / 2, height / 2 - m_sizeF.Height / 2, format);
+            grap.DrawString(content, drawFont, b, (width - textSize.Width) / 2, height / 2 - textSize.Height / 2, format);
             b.Dispose();
             drawFont.Dispose();
         }

@@ -51,9 +51,9 @@ namespace LanvaNia.tgtext.seal
         /// </summary>
         /// <param name="sealData"></param>
         /// <returns></returns>
-        public int LoatByXML(string sealData, XmlElement wmEle)
+        public int LoadByXML(string sealData, XmlElement wmEle)
         {
-            return LoatByXML(sealData, wmEle, 0);
+            return LoadByXML(sealData, wmEle, 0);
         }
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace LanvaNia.tgtext.seal
         /// </summary>
         /// <param name="sealData"></param>
         /// <returns></returns>
-        public int LoatByXML(string sealData, XmlElement wmEle, int isBlock)
+        public int LoadByXML(string sealData, XmlElement wmEle, int isBlock)
         {
             try
             {

@@ -210,7 +210,7 @@ namespace LanvaNia.tgtext.sign
                 info = XmlUtil.GetElementText(root, "sealData");
                 if (string.IsNullOrEmpty(info)) return 1;
                 XmlElement xmlElementWaterMark = XmlUtil.GetElement(root, "waterMark");
-                if (seal.LoatByXML(info, xmlElementWaterMark, iBlock) > 0) return 2;
+                if (seal.LoadByXML(info, xmlElementWaterMark, iBlock) > 0) return 2;
 
                 // 是否企业签
                 info = XmlUtil.GetElementText(root, "isCloud");
