@@ -335,13 +335,13 @@ namespace LanvaNia.tgtext.sign
         /// <returns></returns>
         public string GetCertCN(X509Certificate cert)
         {
-            string dc=cert.SubjectDN.ToString();
+            string dn=cert.SubjectDN.ToString();
             string cn = null;
-            dc = dc.Substring(dc.IndexOf("CN="));
-            if(dc.IndexOf(",")>0)
-                cn=dc.Substring(dc.IndexOf("CN=")+3, dc.IndexOf(",")-3);
+            dn = dn.Substring(dn.IndexOf("CN="));
+            if(dn.IndexOf(",")>0)
+                cn=dn.Substring(dn.IndexOf("CN=")+3, dn.IndexOf(",")-3);
             else
-                cn = dc.Substring(dc.IndexOf("CN=") + 3);
+                cn = dn.Substring(dn.IndexOf("CN=") + 3);
             return cn;
         }
 
@@ -391,17 +391,17 @@ namespace LanvaNia.tgtext.sign
         /// <summary>
         /// 主要是解释“1-4,6”这类字符串
         /// </summary>
-        /// <param name="totolePageNum"></param>
+        /// <param name="totalPageNum"></param>
         /// <returns></returns>
-        public int[] GetPageNums(int totolePageNum)
+        public int[] GetPageNums(int totalPageNum)
         {
             int[] parseRet = null;
 
             if (posPage.Trim().CompareTo("0") == 0)
             {
-                parseRet = new int[totolePageNum];
+                parseRet = new int[totalPageNum];
 
-                for (int i = 0; i < totolePageNum; i++) parseRet[i] = i + 1;
+                for (int i = 0; i < totalPageNum; i++) parseRet[i] = i + 1;
                 return parseRet;
             }
 
@@ -409,14 +409,14 @@ namespace LanvaNia.tgtext.sign
             foreach (string str in posPage.Split(','))
             {
 
-                string[] arnum = str.Split('-');
+                string[] range = str.Split('-');
 
-                int first = int.Parse(arnum[0]);
-                int second = int.Parse(arnum[arnum.Length - 1]);
+                int first = int.Parse(range[0]);
+                int second = int.Parse(range[range.Length - 1]);
 
                 for (int i = first; i <= second; i++)
                 {
-                    if (!list.Contains(i) && i <= totolePageNum) list.Add(i);
+                    if (!list.Contains(i) && i <= totalPageNum) list.Add(i);
                 }
             }
 
@@ -492,7 +492,7 @@ namespace LanvaNia.tgtext.sign
         /// <param name="stp"></param>
         /// <param name="pageNums"></param>
         /// <param name="area"></param>
-        private void SetSignAppearanceMuti(PdfSignatureAppearance sap,
+        private void SetSignAppearanceMulti(PdfSignatureAppearance sap,
                                             PdfStamper stp,
                                             int[] pageNums,
                                             Rectangle area)
@@ -544,11 +544,11 @@ namespace LanvaNia.tgtext.sign
         void GetQFSealNum(int pageCount)
         {
             int nPLimitPerPage = 20;      // 每页的QF数目上线，如果超过，将后续的QF分配到下下页
-            double santilBase = pageCount / nPLimitPerPage;
+            double groupBase = pageCount / nPLimitPerPage;
             int realGroupNum = 0;
             int nQFNumPerPage = 0;
 
-            if (santilBase < 1)
+            if (groupBase < 1)
             {
                 realGroupNum = 1;
                 nQFNumPerPage = pageCount;
@@ -556,18 +556,18 @@ namespace LanvaNia.tgtext.sign
             else
             {
                 int nRemain = pageCount % nPLimitPerPage;
-                realGroupNum = (int)santilBase;
+                realGroupNum = (int)groupBase;
                 if (nRemain > 0)
                 {
                     realGroupNum++;
                     int nQFReduceNum = (nPLimitPerPage - nRemain) / realGroupNum;   // 最后余下的部分，平均会少/多几个QF
-                    double dtemp = (double)(nPLimitPerPage - nRemain) / realGroupNum;       // 最后余下的部分，会平均会少/多几个QF（计算修正）
-                    if (dtemp - nQFReduceNum >= 0.5) nQFReduceNum++;                 // 修正计算结果
+                    double exactReduceNum = (double)(nPLimitPerPage - nRemain) / realGroupNum;       // 最后余下的部分，会平均会少/多几个QF（计算修正）
+                    if (exactReduceNum - nQFReduceNum >= 0.5) nQFReduceNum++;                 // 修正计算结果
                     nQFNumPerPage = nPLimitPerPage - nQFReduceNum;
                 }
                 else
                 {
-                    nQFNumPerPage = 20;
+                    nQFNumPerPage = nPLimitPerPage;
                 }
             }
 
@@ -592,38 +592,38 @@ namespace LanvaNia.tgtext.sign
             PdfWriter wr = stp.Writer;
             PdfIndirectReference sigRef = wr.PdfIndirectReference;
 
-            int pii = 1;
+            int pageIndex = 1;
             int pageCount = pageNums.Length;
             Rectangle area = null;
-            for (int circle = 1; circle <= qfSealCount; circle++)
+            for (int group = 1; group <= qfSealCount; group++)
             {
-                int ii = 0;
+                int piece = 0;
                 int loopNum = qfPerSealNum;
 
-                if (circle == 1)
+                if (group == 1)
                 {
                     // 第一张PDF，从第二页开始
-                    ii = 1;
+                    piece = 1;
                 }
 
-                if (circle == qfSealCount)
+                if (group == qfSealCount)
                 {
                     // 最后一张PDF,从倒数end1页为结束开始
                     int last = 0;
-                    last = pageCount - qfPerSealNum * (circle - 1);
+                    last = pageCount - qfPerSealNum * (group - 1);
                     sealImages = this.seal.SealInfo.Picture.GetImage(last);
                     loopNum = last;
                 }
 
-                for (; ii < loopNum; ii++)
+                for (; piece < loopNum; piece++)
                 {
                     // 计算区域位置
-                    int page = pageNums[pii++];
+                    int page = pageNums[pageIndex++];
                     area = GetSealArea(rd, page, loopNum);
 
                     //创建QF
                     sap.SetVisibleSignature(area, page, null);
-                    sap.SignatureGraphic = sealImages[ii];
+                    sap.SignatureGraphic = sealImages[piece];
                     sap.SignatureGraphic.SetAbsolutePosition(area.Left, area.Bottom);
 
                     //创建签名
@@ -654,7 +654,7 @@ namespace LanvaNia.tgtext.sign
             }
 
             TGTextSharp.text.Image sealImage = null;
-            List<TGTextSharp.text.Image> sealImage2 = null;
+            List<TGTextSharp.text.Image> qfSealImages = null;
             Rectangle area = null;
             int posPage = 0;
             int[] pageNums;
@@ -681,7 +681,7 @@ namespace LanvaNia.tgtext.sign
                         return 1022;
                     sap.SetVisibleSignature(area, posPage, fieldName);
                     SetSignAppearance(sap, posPage, x509cert, area, sealImage);
-                    SetSignAppearanceMuti(sap, stp, pageNums, area);
+                    SetSignAppearanceMulti(sap, stp, pageNums, area);
                     break;
                 case 3:     //骑缝
                     if(null== (pageNums = GetPageNums(stp.Reader.NumberOfPages)))
@@ -693,16 +693,16 @@ namespace LanvaNia.tgtext.sign
                         return 1024;      //nothing is allow
 
                     // 获取每一张QF
-                    if (null == (sealImage2 = this.seal.SealInfo.Picture.GetImage(this.qfPerSealNum)))
+                    if (null == (qfSealImages = this.seal.SealInfo.Picture.GetImage(this.qfPerSealNum)))
                         return 1023;
                     posPage = pageNums[0];
                     if (null == (area = GetSealArea(stp.Reader, posPage, this.qfPerSealNum)))     //出错，退出
                         return 1022;
-                    SetSignAppearance(sap, posPage, x509cert, area, sealImage2[0]);
-                    SetSignAppearanceQF(sap, stp, pageNums, sealImage2);
+                    SetSignAppearance(sap, posPage, x509cert, area, qfSealImages[0]);
+                    SetSignAppearanceQF(sap, stp, pageNums, qfSealImages);
                     //签名区域重新赋值（QF循环中不知道赋值了什么区域），然后再画（隐藏）一次骑缝章
                     sap.SetVisibleSignature(area, posPage, fieldName);
-                    sap.SignatureGraphic = sealImage2[0];
+                    sap.SignatureGraphic = qfSealImages[0];
                     sap.SignatureGraphic.SetAbsolutePosition(area.Left, area.Bottom);
                     break;
                 default:
@@ -712,8 +712,7 @@ namespace LanvaNia.tgtext.sign
             //创建签名文本信息的‘电子签章字典信息’
             PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
             dic.Date = new PdfDate(sap.SignDate);
-            string n1 = this.seal.SealInfo.Property.Name;
-            dic.Name = n1;
+            dic.Name = this.seal.SealInfo.Property.Name;
             if (sap.Reason != null)
                 dic.Reason = sap.Reason;
             if (sap.Location != null)
@@ -780,7 +779,7 @@ namespace LanvaNia.tgtext.sign
 
                 byte[] buffer = new byte[s.Length];
                 int read = s.Read(buffer, 0, 2048);
-                while (read < (int)s.Length)
+                while (read < s.Length)
                 {
                     buffer[read++] = Convert.ToByte(s.ReadByte());
                 }
@@ -838,7 +837,7 @@ namespace LanvaNia.tgtext.sign
                 byte[] buffer = Convert.FromBase64String(mergeContent);
 
                 // 获取内存流的hash
-                HashAlgorithm hasher = (HashAlgorithm)new SHA1CryptoServiceProvider();
+                HashAlgorithm hasher = new SHA1CryptoServiceProvider();
                 hasher.TransformBlock(buffer, 0, buffer.Length, buffer, 0);
                 hasher.TransformFinalBlock(buffer, 0, 0);
 
