@@ -26,6 +26,7 @@ using TGTextSharp.text.pdf.parser;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Cms;
+using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.X509;
 
 using Font = System.Drawing.Font;
@@ -47,7 +48,7 @@ namespace LanvaNia
         private static int SIGN_RANGE_SIZE = (4000);
   		private static int m_totalProgress = 0;
         private static int m_currentProgress = 0;
-        private static int m_tmp = 0;
+        private static int m_tmpFileCount = 0;
         private static int m_ProjectFlag = 0;
 
         private PdfReader m_reader = null;
@@ -255,7 +256,6 @@ namespace LanvaNia
             catch (Exception e) {
                 m_stamp = null;
                 tgLog.logWrite(e.Message);
-                m_stamp = null;
                 return 1020;
             }
             return 0;
@@ -326,10 +326,7 @@ namespace LanvaNia
 
                 fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 TGTextSharp.text.io.RandomAccessSourceFactory rasf = new TGTextSharp.text.io.RandomAccessSourceFactory();
-                TGTextSharp.text.io.IRandomAccessSource ras = rasf.CreateSource(fs);
-
-                TGTextSharp.text.io.RandomAccessSourceFactory rasf2 = new TGTextSharp.text.io.RandomAccessSourceFactory();
-                TGTextSharp.text.io.IRandomAccessSource rg = rasf2.CreateRanged(rasf2.CreateSource(fs), gaps);
+                TGTextSharp.text.io.IRandomAccessSource rg = rasf.CreateRanged(rasf.CreateSource(fs), gaps);
                 Stream rangeStream = new TGTextSharp.text.io.RASInputStream(rg);
 
                 // 写数据流过程会改变流位置
@@ -523,21 +520,20 @@ namespace LanvaNia
                 PdfReaderContentParser parser = new PdfReaderContentParser(pdfReader);
 
                 LocationTextExtractionStrategy strategy = null;
-                string keyWordArrangen = null;
+                string keywordLocation = null;
 
                 for (int page = 1; page <= pdfReader.NumberOfPages; page++)
                 {
-                    strategy = null;
                     strategy = new LocationTextExtractionStrategy();
                     parser.ProcessContent(page, strategy);
 
-                    keyWordArrangen = strategy.GetKeywordLocation(page, keyword);
-                    if (String.IsNullOrEmpty(keyWordArrangen))
+                    keywordLocation = strategy.GetKeywordLocation(page, keyword);
+                    if (String.IsNullOrEmpty(keywordLocation))
                     {
                         continue;
                     }
                     if (retStr.Length > 0) retStr.Append("|");
-                    retStr.Append(keyWordArrangen);
+                    retStr.Append(keywordLocation);
                 }
             }
             catch (Exception e)
@@ -607,18 +603,18 @@ namespace LanvaNia
                     break;
             }
 
-            SizeF sizeFram = new SizeF();
-            int changeci = 0;
+            SizeF textBox = new SizeF();
+            int charIndex = 0;
             int w = 0;
-            int ww = 1;
+            int lineCount = 1;
             if (imgWidth != 0)
             {
                 // 获取 真实image的width 和 height
                 Bitmap img = new Bitmap(100, 100, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                 Graphics g = Graphics.FromImage(img);
-                sizeFram = g.MeasureString(textContent, newFont);
+                textBox = g.MeasureString(textContent, newFont);
                 int textSize = GetTextSize(textContent);
-                int oneTextWidth = (int)Math.Floor((sizeFram.Width / textSize));
+                int oneTextWidth = (int)Math.Floor((textBox.Width / textSize));
                 g.Dispose();
                 img.Dispose();
 
@@ -634,14 +630,14 @@ namespace LanvaNia
                     {
                         w = w + oneTextWidth;
                     }
-                    if (w >= imgWidth && changeci > 0 && textContent[changeci - 1] != '\n')
+                    if (w >= imgWidth && charIndex > 0 && textContent[charIndex - 1] != '\n')
                     {
-                        textContent = textContent.Insert(changeci, "\n");
+                        textContent = textContent.Insert(charIndex, "\n");
                         w = 0;
-                        ww++;
+                        lineCount++;
                         i--;
                     }
-                    changeci++;
+                    charIndex++;
                 }
             }
 
@@ -652,15 +648,15 @@ namespace LanvaNia
             }
             else
             {
-                float height = sizeFram.Height * ww + 1;
+                float height = textBox.Height * lineCount + 1;
                 height = height < 55 ? 55 : height;
-                if (sizeFram.Width < imgWidth)
+                if (textBox.Width < imgWidth)
                 {
-                    imgText = new Bitmap((int)Math.Ceiling(sizeFram.Width), (int)Math.Ceiling(height), System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                    imgText = new Bitmap((int)Math.Ceiling(textBox.Width), (int)Math.Ceiling(height), System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                 }
                 else
                 {
-                    imgText = new Bitmap((int)Math.Ceiling(imgWidth * 1.00), (int)Math.Ceiling(height), System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                    imgText = new Bitmap((int)Math.Ceiling(imgWidth), (int)Math.Ceiling(height), System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                 }
             }
             Graphics gText = Graphics.FromImage(imgText);
@@ -752,7 +748,7 @@ namespace LanvaNia
                     {
                         m_currentProgress = i + 1;
                         field = fieldList[i];
-                        xrefId = ((PdfIndirectReference)field.Ref).Number;
+                        xrefId = field.Ref.Number;
                         name = field.Name;
                         if (!signatureNames.Contains(name)) continue;
                         if (name.Contains("_QF_")) continue;
@@ -829,7 +825,7 @@ namespace LanvaNia
                 for (int i = 0; i < fieldList.Count; ++i)
                 {
                     field = fieldList[i];
-                    xrefId = ((PdfIndirectReference)field.Ref).Number;
+                    xrefId = field.Ref.Number;
                     name = field.Name;
 
                     signInfoStr = GetSignInfo(af, name, xrefId);
@@ -912,7 +908,7 @@ namespace LanvaNia
 
             // 通过证书进行验证，防止“伪造缩略信息”
             Signature sigTemp = new Signature();
-            Org.BouncyCastle.X509.X509Certificate cert = pkcs7.SigningCertificate;
+            X509Certificate cert = pkcs7.SigningCertificate;
             certCN = sigTemp.GetCertCN(cert);
             certSN = cert.SerialNumber.ToString(16);
             reason = pkcs7.Reason;
@@ -1056,7 +1052,7 @@ namespace LanvaNia
 
                     // 通过证书进行验证，防止“伪造缩略信息”
                     Signature sigTemp = new Signature();
-                    Org.BouncyCastle.X509.X509Certificate cert = pkcs7.SigningCertificate;
+                    X509Certificate cert = pkcs7.SigningCertificate;
                     certCN = sigTemp.GetCertCN(cert);
                 }       
 
@@ -1107,7 +1103,7 @@ namespace LanvaNia
             try
             {
                 PdfPKCS7 pkcs7 = af.VerifySignature(name);
-                Org.BouncyCastle.X509.X509Certificate cert = pkcs7.SigningCertificate;
+                X509Certificate cert = pkcs7.SigningCertificate;
                 certB64 = Convert.ToBase64String(cert.GetEncoded());
             }
             catch (Exception e)
@@ -1394,15 +1390,15 @@ namespace LanvaNia
                 PdfPKCS7 pkcs7 = af.VerifySignature(name);
 
                 // 称证书上下文比对
-                Org.BouncyCastle.X509.X509Certificate cert = pkcs7.SigningCertificate;
+                X509Certificate cert = pkcs7.SigningCertificate;
 
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadOnly);
                 
                 foreach (X509Certificate2 cert2 in store.Certificates)
                 {
-                    Org.BouncyCastle.X509.X509Certificate certTmpl = cp.ReadCertificate(cert2.RawData);
-                    if (certTmpl.Equals(cert))
+                    X509Certificate storeCert = cp.ReadCertificate(cert2.RawData);
+                    if (storeCert.Equals(cert))
                     {
                         certPdf2 = cert2;
                         break;
@@ -1441,8 +1437,8 @@ namespace LanvaNia
          */
         private string getCreateSignatureTmpFile()
         {
-            m_tmp++;
-            String tmpName = System.IO.Path.GetTempPath() + "CreateSignature.tmp" + m_tmp + Environment.TickCount;
+            m_tmpFileCount++;
+            String tmpName = System.IO.Path.GetTempPath() + "CreateSignature.tmp" + m_tmpFileCount + Environment.TickCount;
             return tmpName;
         }
         #endregion
@@ -1479,7 +1475,7 @@ namespace LanvaNia
                 {
                     m_currentProgress = i + 1;
                     field = fieldList[i];
-                    xrefId = ((PdfIndirectReference)field.Ref).Number;
+                    xrefId = field.Ref.Number;
                     name = field.Name;
 
                     if (name.Contains("_QRCode"))
@@ -1655,10 +1651,10 @@ namespace LanvaNia
                 // 二维码旋转后占用的位置将发生改变
                 if (rotate != 0)
                 {
-                    double sinDegress = Math.Sin((Math.PI * (Math.Abs(rotate)) / 180));
-                    double cosDegress = Math.Cos((Math.PI * (Math.Abs(rotate)) / 180));
+                    double sinRotate = Math.Sin((Math.PI * (Math.Abs(rotate)) / 180));
+                    double cosRotate = Math.Cos((Math.PI * (Math.Abs(rotate)) / 180));
 
-                    spaceWidth = (float)Math.Abs(sinDegress) * bitMap.Width + (float)Math.Abs(cosDegress) * bitMap.Width;
+                    spaceWidth = (float)Math.Abs(sinRotate) * bitMap.Width + (float)Math.Abs(cosRotate) * bitMap.Width;
 
                 }
 
@@ -1761,7 +1757,7 @@ namespace LanvaNia
             for (int i = 0; i < fieldList.Count; ++i)
             {
                 field = fieldList[i];
-                xref = ((PdfIndirectReference)field.Ref).Number;
+                xref = field.Ref.Number;
                 name = field.Name;
 
                 if (xref != xrefId) continue;
@@ -1880,7 +1876,7 @@ namespace LanvaNia
                     towidth = originalImage.Width * height / originalImage.Height;
                     break;
                 case "Cut":
-                    if ((double)originalImage.Width / (double)originalImage.Height > (double)towidth / (double)toheight)
+                    if ((double)originalImage.Width / originalImage.Height > (double)towidth / toheight)
                     {
                         oh = originalImage.Height;
                         ow = originalImage.Height * towidth / toheight;
@@ -2121,10 +2117,7 @@ namespace LanvaNia
 
                 fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 TGTextSharp.text.io.RandomAccessSourceFactory rasf = new TGTextSharp.text.io.RandomAccessSourceFactory();
-                TGTextSharp.text.io.IRandomAccessSource ras = rasf.CreateSource(fs);
-
-                TGTextSharp.text.io.RandomAccessSourceFactory rasf2 = new TGTextSharp.text.io.RandomAccessSourceFactory();
-                TGTextSharp.text.io.IRandomAccessSource rg = rasf2.CreateRanged(rasf2.CreateSource(fs), gaps);
+                TGTextSharp.text.io.IRandomAccessSource rg = rasf.CreateRanged(rasf.CreateSource(fs), gaps);
                 Stream rangeStream = new TGTextSharp.text.io.RASInputStream(rg);
 
                 // 写数据流过程会改变流位置
@@ -2192,7 +2185,7 @@ namespace LanvaNia
                 for (int i = 0; i < fieldList.Count; ++i)
                 {
                     field = fieldList[i];
-                    xrefId = ((PdfIndirectReference)field.Ref).Number;
+                    xrefId = field.Ref.Number;
                     name = field.Name;
                     if (!signatureNames.Contains(name)) continue;
                     if (name.Contains("_QF_")) continue;
@@ -2540,8 +2533,8 @@ namespace LanvaNia
 
             try
             {
-                byte[] sigbt = Convert.FromBase64String(signRes);
-                CmsSignedData s = new CmsSignedData(sigbt);
+                byte[] signedBytes = Convert.FromBase64String(signRes);
+                CmsSignedData s = new CmsSignedData(signedBytes);
                 //Add Timestamp
                 SignerInformationStore signers = s.GetSignerInfos();
 
@@ -2561,15 +2554,13 @@ namespace LanvaNia
                     return "";
                 }
 
-                AttributeTable signedAttibuteTable = new AttributeTable(timestampAttributeVector);
-                information = SignerInformation.ReplaceUnsignedAttributes(information, signedAttibuteTable);
+                AttributeTable unsignedAttributeTable = new AttributeTable(timestampAttributeVector);
+                information = SignerInformation.ReplaceUnsignedAttributes(information, unsignedAttributeTable);
                 List<SignerInformation> infoList = new List<SignerInformation>();
                 infoList.Add(information);
 
                 s = CmsSignedData.ReplaceSigners(s, new SignerInformationStore(infoList));
-                byte[] newD7647 = s.GetEncoded();
-
-                p7b64 = Convert.ToBase64String(newD7647);
+                p7b64 = Convert.ToBase64String(s.GetEncoded());
             }
             catch (Exception e)
             {
@@ -2589,23 +2580,22 @@ namespace LanvaNia
         {
             try
             {
-                System.Security.Cryptography.HashAlgorithm data = new System.Security.Cryptography.SHA1CryptoServiceProvider();
-                data.TransformBlock(signature, 0, signature.Length, signature, 0);
-                data.TransformFinalBlock(signature, 0, 0);
+                HashAlgorithm sha1 = new SHA1CryptoServiceProvider();
+                sha1.TransformBlock(signature, 0, signature.Length, signature, 0);
+                sha1.TransformFinalBlock(signature, 0, 0);
 
-                byte[] signatureHash = data.Hash;
+                byte[] signatureHash = sha1.Hash;
                 tgLog.logWrite(System.BitConverter.ToString(signatureHash));
 
                 ITSAClient tsaClient = new TSAClientBouncyCastle(timestampUrl, null, null);
-                String unencryptedObjectIdentifier = "1.2.840.113549.1.9.16.2.14";
 
                 Asn1InputStream stream = new Asn1InputStream(new MemoryStream(tsaClient.GetTimeStampToken(signatureHash)));
-                Asn1EncodableVector timestampAttributeVector = new Asn1EncodableVector(new Asn1Encodable[] { });
-                Asn1EncodableVector timestampBuilder = new Asn1EncodableVector(new Asn1Encodable[] { });
+                Asn1EncodableVector timestampAttributeVector = new Asn1EncodableVector();
+                Asn1EncodableVector timestampBuilder = new Asn1EncodableVector();
 
-                timestampBuilder.Add(new DerObjectIdentifier(unencryptedObjectIdentifier));
-                Asn1Sequence seqHACK = (Asn1Sequence)stream.ReadObject(); // sequence hack because of Mautic
-                timestampBuilder.Add(new DerSet(seqHACK));
+                timestampBuilder.Add(PkcsObjectIdentifiers.IdAASignatureTimeStampToken);
+                Asn1Sequence timestampToken = (Asn1Sequence)stream.ReadObject();
+                timestampBuilder.Add(new DerSet(timestampToken));
                 timestampAttributeVector.Add(new DerSequence(timestampBuilder));
 
                 return timestampAttributeVector;
@@ -2694,7 +2684,7 @@ namespace LanvaNia
                 for (int i = 0; i < fieldList.Count; ++i)
                 {
                     field = fieldList[i];
-                    xrefId = ((PdfIndirectReference)field.Ref).Number;
+                    xrefId = field.Ref.Number;
                     name = field.Name;
                     if (!signatureNames.Contains(name)) continue;
                     if (name.Contains("_QF_")) continue;
@@ -2755,10 +2745,9 @@ namespace LanvaNia
             PdfReader pdfReader = null;
             try
             {
-                String xrefIdsinfo = xrefIds;
-                String[] xrefList = xrefIdsinfo.Split(';');
-                int idcont = xrefList.Length;
-                for (int i = 0; i < idcont; i++)
+                String[] xrefList = xrefIds.Split(';');
+                int idCount = xrefList.Length;
+                for (int i = 0; i < idCount; i++)
                 {
                     if (null != pdfReader) pdfReader.Close();
                     pdfReader = new PdfReader(filePath, m_pdfPassword);
@@ -2918,7 +2907,7 @@ namespace LanvaNia
                     {
                         m_currentProgress = i + 1;
                         field = fieldList[i];
-                        xrefId = ((PdfIndirectReference)field.Ref).Number;
+                        xrefId = field.Ref.Number;
                         name = field.Name;
                         if (!signatureNames.Contains(name)) continue;
                         if (name.Contains("_QF_")) continue;
@@ -2964,8 +2953,7 @@ namespace LanvaNia
                 pdfStamper = PdfStamper.CreateSignature(pdfReader, ms, '\0', getCreateSignatureTmpFile(), true);
                 pdfSignatureApp = pdfStamper.SignatureAppearance;
 
-                string signName = pdfSignatureApp.FieldName;
-                signName = pdfSignatureApp.FieldName + "_Finger";
+                string signName = pdfSignatureApp.FieldName + "_Finger";
 
                 int sameId = 1;
                 while (names.Contains(signName))
@@ -2994,8 +2982,7 @@ namespace LanvaNia
                 PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS,
                         PdfName.ADBE_PKCS7_SHA1);
                 dic.Date = new PdfDate(pdfSignatureApp.SignDate);
-                string value = "";
-                dic.Name = value;
+                dic.Name = "";
                 if (null != pdfSignatureApp.Reason)
                     dic.Reason = pdfSignatureApp.Reason;
                 if (null != pdfSignatureApp.Location)
@@ -3260,15 +3247,15 @@ namespace LanvaNia
         {
             int ret = 1;
             PdfReader srcpdf = null;
-            Stream destPath = null;
+            Stream destStream = null;
             try
             {
                 srcpdf = new PdfReader(sourcepath, Encoding.UTF8.GetBytes(sourcepsw));
-                destPath = new FileStream(desppath, FileMode.Create);
-                if (null != srcpdf && null != destPath)
+                destStream = new FileStream(desppath, FileMode.Create);
+                if (null != srcpdf && null != destStream)
                 {
                     if (despownerpsw == null || despownerpsw.Length == 0) despownerpsw = desppsw;
-                    PdfEncryptor.Encrypt(srcpdf, destPath, true, desppsw, despownerpsw, permissions);
+                    PdfEncryptor.Encrypt(srcpdf, destStream, true, desppsw, despownerpsw, permissions);
                     ret = 0;
                 }
             }
@@ -3278,7 +3265,7 @@ namespace LanvaNia
                 ret = 2;
             }
             if (null != srcpdf) { srcpdf.Close(); srcpdf.Dispose(); }
-            if (null != destPath) { destPath.Close(); destPath.Dispose(); }
+            if (null != destStream) { destStream.Close(); destStream.Dispose(); }
 
             return ret;
         }
@@ -3341,9 +3328,8 @@ namespace LanvaNia
          */
         public int SetProjectFlag(int nFlag)
         {
-            int retCode = 0;
             m_ProjectFlag = nFlag;
-            return retCode;
+            return 0;
         }
 
         /**
@@ -3395,7 +3381,7 @@ namespace LanvaNia
                 for (int i = 0; i < fieldList.Count; ++i)
                 {
                     field = fieldList[i];
-                    xrefId = ((PdfIndirectReference)field.Ref).Number;
+                    xrefId = field.Ref.Number;
                     name = field.Name;
                     if (name.Contains("_QRCode")) continue;
 
@@ -3438,35 +3424,35 @@ namespace LanvaNia
             int answer = 0;
 
             PdfReader srcpdf = null;
-            PdfStamper apdf = null;
+            PdfStamper pdfStamper = null;
 
             try
             {
                 srcpdf = new PdfReader(srcFilePath, m_pdfPassword);
 
-                apdf = new PdfStamper(srcpdf, new FileStream(despFilePath, FileMode.Create));
+                pdfStamper = new PdfStamper(srcpdf, new FileStream(despFilePath, FileMode.Create));
 
                 Rectangle rect = new Rectangle(posX, posY, posX + 18, posY + 18);
-                PdfAnnotation anno = PdfAnnotation.CreateText(apdf.Writer, rect, author, content, true, "Comment");
+                PdfAnnotation anno = PdfAnnotation.CreateText(pdfStamper.Writer, rect, author, content, true, "Comment");
 
                 // 时间信息
                 PdfDate d = new PdfDate();
                 if (!String.IsNullOrEmpty(date))
                 {
-                    string qianzhui = date.Substring(2, 4);
-                    String houzhui = qianzhui + "-";
-                    qianzhui = date.Substring(6, 2);
-                    houzhui = houzhui + qianzhui + "-";
-                    qianzhui = date.Substring(8, 2);
-                    houzhui = houzhui + qianzhui + " ";
-                    qianzhui = date.Substring(10, 2);
-                    houzhui = houzhui + qianzhui + ":";
-                    qianzhui = date.Substring(12, 2);
-                    houzhui = houzhui + qianzhui + ":";
-                    qianzhui = date.Substring(14, 2);
-                    houzhui = houzhui + qianzhui;
+                    string datePart = date.Substring(2, 4);
+                    String dateText = datePart + "-";
+                    datePart = date.Substring(6, 2);
+                    dateText = dateText + datePart + "-";
+                    datePart = date.Substring(8, 2);
+                    dateText = dateText + datePart + " ";
+                    datePart = date.Substring(10, 2);
+                    dateText = dateText + datePart + ":";
+                    datePart = date.Substring(12, 2);
+                    dateText = dateText + datePart + ":";
+                    datePart = date.Substring(14, 2);
+                    dateText = dateText + datePart;
 
-                    d = new PdfDate(Convert.ToDateTime(houzhui));
+                    d = new PdfDate(Convert.ToDateTime(dateText));
                 }
 
                 anno.Put(PdfName.M, d);
@@ -3476,7 +3462,7 @@ namespace LanvaNia
 
                 if (page <= srcpdf.NumberOfPages)
                 {
-                    apdf.AddAnnotation(anno, page);
+                    pdfStamper.AddAnnotation(anno, page);
                 }
             }
             catch (Exception e)
@@ -3484,9 +3470,9 @@ namespace LanvaNia
                 tgLog.logWrite(e.Message);
                 answer = 1002;
             }
-            if (null != apdf)
+            if (null != pdfStamper)
             {
-                apdf.Close();
+                pdfStamper.Close();
             }
             if (null != srcpdf)
             {
@@ -3524,7 +3510,7 @@ namespace LanvaNia
             Int32 posY = 0;
             String contents = "";
             String author = "";
-            String date = "";
+            String elementText = "";
 
             PdfReader pdfReader = null;
             PdfStamper pdfStamper = null;
@@ -3547,45 +3533,45 @@ namespace LanvaNia
                 for (int i = 0; i < nodeList.Count; i++)
                 {
                     // 页码
-                    date = XmlUtil.GetElementText((XmlElement)nodeList[i], "page");
-                    if (!String.IsNullOrEmpty(date)) pageNo = Convert.ToInt32(date);
+                    elementText = XmlUtil.GetElementText((XmlElement)nodeList[i], "page");
+                    if (!String.IsNullOrEmpty(elementText)) pageNo = Convert.ToInt32(elementText);
 
                     // 坐标
-                    date = XmlUtil.GetElementText((XmlElement)nodeList[i], "rect");
-                    if (!String.IsNullOrEmpty(date))
+                    elementText = XmlUtil.GetElementText((XmlElement)nodeList[i], "rect");
+                    if (!String.IsNullOrEmpty(elementText))
                     {
-                        String[] infoList = date.Replace("[", "").Replace("]", "").Split(',');
+                        String[] infoList = elementText.Replace("[", "").Replace("]", "").Split(',');
                         posX = Convert.ToInt32(infoList[0]);
                         posY = Convert.ToInt32(infoList[1]);
                     }
 
                     // 作者信息
-                    date = XmlUtil.GetElementText((XmlElement)nodeList[i], "author");
-                    if (!String.IsNullOrEmpty(date)) author = date;
+                    elementText = XmlUtil.GetElementText((XmlElement)nodeList[i], "author");
+                    if (!String.IsNullOrEmpty(elementText)) author = elementText;
 
                     // 批注信息
-                    date = XmlUtil.GetElementText((XmlElement)nodeList[i], "content");
-                    if (!String.IsNullOrEmpty(date)) contents = date;
+                    elementText = XmlUtil.GetElementText((XmlElement)nodeList[i], "content");
+                    if (!String.IsNullOrEmpty(elementText)) contents = elementText;
 
                     // 时间信息
-                    date = XmlUtil.GetElementText((XmlElement)nodeList[i], "date");
+                    elementText = XmlUtil.GetElementText((XmlElement)nodeList[i], "date");
 
-                    if (!String.IsNullOrEmpty(date))
+                    if (!String.IsNullOrEmpty(elementText))
                     {
-                        string qianzhui = date.Substring(2, 4);
-                        String houzhui = qianzhui + "-";
-                        qianzhui = date.Substring(6, 2);
-                        houzhui = houzhui + qianzhui + "-";
-                        qianzhui = date.Substring(8, 2);
-                        houzhui = houzhui + qianzhui + " ";
-                        qianzhui = date.Substring(10, 2);
-                        houzhui = houzhui + qianzhui + ":";
-                        qianzhui = date.Substring(12, 2);
-                        houzhui = houzhui + qianzhui + ":";
-                        qianzhui = date.Substring(14, 2);
-                        houzhui = houzhui + qianzhui;
+                        string datePart = elementText.Substring(2, 4);
+                        String dateText = datePart + "-";
+                        datePart = elementText.Substring(6, 2);
+                        dateText = dateText + datePart + "-";
+                        datePart = elementText.Substring(8, 2);
+                        dateText = dateText + datePart + " ";
+                        datePart = elementText.Substring(10, 2);
+                        dateText = dateText + datePart + ":";
+                        datePart = elementText.Substring(12, 2);
+                        dateText = dateText + datePart + ":";
+                        datePart = elementText.Substring(14, 2);
+                        dateText = dateText + datePart;
 
-                        d = new PdfDate(Convert.ToDateTime(houzhui));
+                        d = new PdfDate(Convert.ToDateTime(dateText));
                     }
 
 
@@ -3641,9 +3627,9 @@ namespace LanvaNia
             info.Append(page);
             info.Append("</page>");
         
-            PRIndirectReference point = (PRIndirectReference)obj;
+            PRIndirectReference reference = (PRIndirectReference)obj;
             info.Append("<xrefId>");
-            info.Append(point.Number);
+            info.Append(reference.Number);
             info.Append("</xrefId>");
 
             PdfArray position = annDict.GetAsArray(PdfName.RECT);
@@ -3759,9 +3745,8 @@ namespace LanvaNia
                     int commentIndex = 0;
                     foreach (PdfObject obj in annotationsArray.ArrayList)
                     {
-                        PRIndirectReference point = (PRIndirectReference)obj;
-                        int number = point.Number;
-                        if (id == point.Number)
+                        PRIndirectReference reference = (PRIndirectReference)obj;
+                        if (id == reference.Number)
                         {
                             info.Append(GetCommentInfo(pageNumber, obj));
                             annotationsArray.Remove(commentIndex);
@@ -3854,17 +3839,17 @@ namespace LanvaNia
                 // 多个picFilePath间以;分割
                 String[] filePathList = picFilePath.Split(';');
 
-                long anwnser = 0;
+                long answer = 0;
                 Image img;
                 foreach (String filePath in filePathList)
                 {
                     // 根据标志进行图片转换
                     if (1 == picTrans)
                     {
-                        anwnser = TGImageTrans(filePath, 1);
-                        if (0 != anwnser)
+                        answer = TGImageTrans(filePath, 1);
+                        if (0 != answer)
                         {
-                            ret = Convert.ToInt32(anwnser);
+                            ret = Convert.ToInt32(answer);
                             throw new Exception("TGImageTrans is failed!");
                         }
                     }
